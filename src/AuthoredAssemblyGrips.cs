@@ -36,6 +36,25 @@ namespace WKPmxAvatar
         /// 0.9995 passes and 0.998 fails.
         /// </summary>
         static void Rotation(float[] a) { Values(a, 4); float f = 0f; foreach (float d in a) f += d * d; if (Mathf.Abs(f - 1f) > .001f) throw new System.IO.InvalidDataException("Assembly grip rotation"); }
+        /// <summary>
+        /// A grip names its item, the model it was captured on and its parts, and holds one hand
+        /// per side with 15 joints each.
+        /// </summary>
+        public static void Validate(AuthoredAssemblyGrip grip)
+        {
+            if (grip == null || string.IsNullOrEmpty(grip.item) || grip.parts == null || grip.parts.Length == 0 || grip.hands == null || grip.hands.Length != 2)
+                throw new System.IO.InvalidDataException("Assembly grip shape");
+            if (grip.modelSHA256 != ModelSHA256 || grip.boneCount != 498) throw new System.IO.InvalidDataException("Assembly grip model mismatch");
+            if (grip.hands[0] == null || grip.hands[1] == null || grip.hands[0].left == grip.hands[1].left) throw new System.IO.InvalidDataException("Assembly grip sides");
+            foreach (var hand in grip.hands)
+            {
+                if (!Finite(hand.referencePalmSpan) || hand.referencePalmSpan <= 0f || hand.bones == null || hand.bones.Length != 15 ||
+                    hand.rotations == null || hand.rotations.Length != 15 || hand.bindPositions == null || hand.bindPositions.Length != 15)
+                    throw new System.IO.InvalidDataException("Assembly grip hand");
+                for (int i = 0; i < 15; i++) { Rotation(hand.rotations[i]); Values(hand.bindPositions[i], 3); }
+                Values(hand.itemRootPosition, 3); Rotation(hand.itemRootRotation); Values(hand.itemRootScale, 3);
+            }
+        }
         public static AuthoredAssemblyGrip[] Load(string json)
         {
             // Length is capped at 1,048,576 characters before parsing, and null text is rejected.

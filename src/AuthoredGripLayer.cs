@@ -33,6 +33,31 @@ namespace WKPmxAvatar
         static Quaternion Q(float[] a) => new Quaternion(a[0], a[1], a[2], a[3]).normalized;
         static bool Finite(float v) => !float.IsNaN(v) && !float.IsInfinity(v);
         static void Array(float[] a, int n) { if (a == null || a.Length != n) throw new System.IO.InvalidDataException("Grip array size"); foreach (float v in a) if (!Finite(v)) throw new System.IO.InvalidDataException("Non-finite grip data"); }
+        /// <summary>
+        /// Parses the authored grips: at most 1,048,576 characters and 128 grips, unique item
+        /// names, and one hand per side with 15 joints each.
+        /// </summary>
+        public static AcceptedGripDefinition[] Load(string json)
+        {
+            if (json == null || json.Length > 1048576) throw new System.IO.InvalidDataException("Grip size cap");
+            var grips = Newtonsoft.Json.JsonConvert.DeserializeObject<AcceptedGripDefinition[]>(json);
+            if (grips == null || grips.Length > 128) throw new System.IO.InvalidDataException("Grip count");
+            var names = new HashSet<string>(System.StringComparer.Ordinal);
+            foreach (var grip in grips)
+            {
+                if (grip == null || string.IsNullOrEmpty(grip.item) || !names.Add(grip.item) || grip.hands == null || grip.hands.Length != 2 ||
+                    grip.hands[0] == null || grip.hands[1] == null || grip.hands[0].left == grip.hands[1].left) throw new System.IO.InvalidDataException("Grip shape");
+                foreach (var hand in grip.hands)
+                {
+                    if (!Finite(hand.referencePalmSpan) || hand.referencePalmSpan <= 0f || hand.bones == null || hand.bones.Length != 15 ||
+                        hand.rotations == null || hand.rotations.Length != 15 || hand.bindPositions == null || hand.bindPositions.Length != 15)
+                        throw new System.IO.InvalidDataException("Grip hand");
+                    for (int i = 0; i < 15; i++) { Array(hand.rotations[i], 4); Array(hand.bindPositions[i], 3); }
+                    Array(hand.meshPosition, 3); Array(hand.meshRotation, 4); Array(hand.meshScale, 3);
+                }
+            }
+            return grips;
+        }
         public AuthoredGripLayer(Transform[] bones, AcceptedGripDefinition[] definitions) : this(bones, definitions, null) { }
         public AuthoredGripLayer(Transform[] bones, AcceptedGripDefinition[] definitions, AuthoredAssemblyGrip[] assemblies)
         {

@@ -47,6 +47,8 @@ namespace WKPmxAvatar
         public float NeckYawTwist => lookPose?.NeckTwist ?? 0f;
         public float CrouchWeight => crouchPose?.Weight ?? 0f;
         public void ReadCrouch(bool crouched) => observedCrouch = crouched;
+        public void ReadCrouch(bool crouched, float until) => ReadCrouch(crouched);
+        public void ClearCrouch() => observedCrouch = null;
         public string NativeStatus => native?.Status ?? "Procedural remote motion";
         public bool NativeReady => native != null;
         public float NativePoseSpeed => native?.PoseSpeed ?? 0f;

@@ -23,19 +23,19 @@ public sealed class LobbyAvatarMenu:MonoBehaviour{
  /// False unless the native "state" field exists and holds a boolean true.
  /// </summary>
  bool AnimationOpen=>nativeAnimation!=null&&(Field(nativeAnimation,"state") as bool?)==true;
- public static void Mount(GameObject screen,Plugin plugin){
+ public static bool Mount(GameObject screen,Plugin plugin){
   // Searching inactive children too keeps repeated mounts on the same screen from adding a second
   // overlay.
-  if(screen.GetComponentInChildren<LobbyAvatarMenu>(true)!=null)return;
-  Transform host=screen.transform.Find("Lobby Pane");if(host==null)return;
+  if(screen.GetComponentInChildren<LobbyAvatarMenu>(true)!=null)return true;
+  Transform host=screen.transform.Find("Lobby Pane");if(host==null)return false;
   Component animation=host.GetComponents<Component>().FirstOrDefault(c=>c!=null&&c.GetType().Name=="UI_LerpOpen");
-  if(animation==null){plugin.SelectionWarning("Native lobby animation unavailable; avatar entry not mounted.");return;}
+  if(animation==null){plugin.SelectionWarning("Native lobby animation unavailable; avatar entry not mounted.");return false;}
   GameObject overlay=new GameObject("WKPmx_AvatarSelection",typeof(RectTransform),typeof(CanvasGroup));overlay.layer=host.gameObject.layer;overlay.transform.SetParent(host,false);Stretch(overlay.GetComponent<RectTransform>());
   // The gate starts invisible and non-interactive; SyncVisibility decides the real state at the
   // end of Mount.
   LobbyAvatarMenu m=overlay.AddComponent<LobbyAvatarMenu>();m.owner=plugin;m.hostPane=host.gameObject;m.nativeAnimation=animation;m.nativeGroup=Field(animation,"group") as CanvasGroup??host.GetComponent<CanvasGroup>();m.gate=overlay.GetComponent<CanvasGroup>();m.gate.ignoreParentGroups=false;m.gate.alpha=0;m.gate.blocksRaycasts=m.gate.interactable=false;m.style=new NativeLobbyStyle(screen);m.font=m.style.Font;m.Build();
   // These listeners sit on the native component's events, so OnDestroy has to remove them.
-  m.shown=Field(animation,"eventOnShow") as UnityEvent;m.hidden=Field(animation,"eventOnHide") as UnityEvent;m.shown?.AddListener(m.NativeShow);m.hidden?.AddListener(m.NativeHide);m.SyncVisibility();
+  m.shown=Field(animation,"eventOnShow") as UnityEvent;m.hidden=Field(animation,"eventOnHide") as UnityEvent;m.shown?.AddListener(m.NativeShow);m.hidden?.AddListener(m.NativeHide);m.SyncVisibility();return true;
  }
  static void Stretch(RectTransform r){r.anchorMin=Vector2.zero;r.anchorMax=Vector2.one;r.offsetMin=r.offsetMax=Vector2.zero;}
  static RectTransform Box(string name,Transform parent,Vector2 anchor,Vector2 pivot,Vector2 pos,Vector2 size){
