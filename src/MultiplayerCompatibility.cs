@@ -23,7 +23,7 @@ namespace WKPmxAvatar
     // Hooks only run when the known MP plugin and its expected type contract exist.
     internal sealed class MultiplayerHooks
     {
-        const string Dependency = "mpauthor.MultiPlayerMod";
+        const string Dependency = "daldavia.MultiPlayerMod";
         /// <summary>
         /// Expected SHA-256 digests of the main and shared assembly files, as uppercase hex without
         /// separators; IsReviewedPair compares against them.
