@@ -1,0 +1,24 @@
+// Stand-in for the multiplayer mod's shared assembly (WKMultiPlayerMod.Shared): the player data
+// packet and the tick timer. Plain stand-in, not the mod: only the members the plug-in reads.
+namespace WKMPMod.Data
+{
+    public class HandData { public int interactState; }
+
+    public struct PlayerData
+    {
+        public ulong playId;
+        public HandData LeftHand, RightHand;
+        public bool IsTeleport;
+    }
+}
+
+namespace WKMPMod.Util
+{
+    public class TickTimer
+    {
+        readonly float interval; float elapsed;
+        public TickTimer(float interval) { this.interval = interval; }
+        public void Advance(float seconds) => elapsed += seconds;
+        public bool TryTick() { if (elapsed < interval) return false; elapsed = 0f; return true; }
+    }
+}
