@@ -1,0 +1,42 @@
+// The host's part and no more: what BepInEx's chainloader and Unity do to start the plug-in,
+// done against the stand-ins. Used by Program and by the tests.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using WKMPMod.Core;
+using WKMPMod.NetWork;
+using WKMPMod.RemotePlayers;
+using WKPmxAvatar;
+
+public sealed class Host
+{
+    public Plugin Plugin { get; private set; }
+    public MPCore Core { get; } = new MPCore();
+
+    /// <summary>Loads the game and the mod, registers both plug-ins from the folder and runs Awake.</summary>
+    public static Host Start(string folder, Action<string> log)
+    {
+        folder = Path.GetFullPath(folder);
+        BepInEx.Logging.Logger.Listeners += (source, level, data) => log("[" + level + " : " + source.SourceName + "] " + data);
+        Paths.ConfigPath = folder;
+        // The game's assembly is loaded before any plug-in, as in the game process.
+        typeof(ENT_Player).Assembly.GetName();
+        new GameObject("WKMultiPlayerMod").AddComponent<WKMPMod.MPMain>();
+        var metadata = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
+        Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.Combine(folder, "WKPmxAvatar.dll") };
+        var host = new Host();
+        host.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        return host;
+    }
+
+    /// <summary>Joins an in-memory lobby as the local user.</summary>
+    public MPSteamworks Join(ulong lobby, ulong user) => MPSteamworks.Join(lobby, user);
+
+    /// <summary>The mod spawns a remote player; its Initialize is what the plug-in hooks.</summary>
+    public RPContainer Spawn(ulong id) => Core.Players.PlayerAdd(id);
+
+    public void Tick(int frames) { for (int i = 0; i < frames; i++) Engine.Tick(); }
+}
