@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using WKPmxAvatar;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class StartTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+    readonly StringWriter log = new StringWriter();
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void StartAttachesTheModelToASpawnedRemotePlayer()
+    {
+        PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        var host = Host.Start(folder, log.WriteLine);
+        host.Join(1, 10);
+        host.Tick(2);
+        var remote = host.Spawn(20);
+        host.Tick(5);
+
+        Assert.Contains("WKPMX remote-model: installed RPContainer.Initialize.", log.ToString());
+        Assert.Contains("PMX attached", log.ToString());
+        var rig = remote.PlayerObject.GetComponentInChildren<AvatarMotion>(true);
+        Assert.NotNull(rig);
+        Assert.Contains(remote.PlayerObject.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => r.transform.IsChildOf(rig.transform));
+        Assert.True(File.Exists(Path.Combine(folder, "local.whiteknuckle.pmxavatar.cfg")));
+    }
+}
