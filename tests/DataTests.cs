@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using WKPmxAvatar;
+using Xunit;
+
+public sealed class DataTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    static string Resource(string name)
+    {
+        using var stream = typeof(Plugin).Assembly.GetManifestResourceStream(name);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    [Fact]
+    public void GripFilesLoadThroughTheirParsers()
+    {
+        Assert.NotNull(AuthoredGripLayer.Load(Resource("WKPmxAvatar.AuthoredGrips.json")));
+        Assert.NotNull(AuthoredAssemblyGrips.Load(Resource("WKPmxAvatar.AuthoredAssemblyGrips.json")));
+    }
+
+    [Fact]
+    public void HairChainOfTheProfileRigSagsUnderGravity()
+    {
+        var profile = JObject.Parse(Resource("WKPmxAvatar.PhysicsProfile.json"));
+        var names = profile["Names"].ToObject<string[]>();
+        var parents = profile["Parents"].ToObject<int[]>();
+        var rest = profile["Rest"].ToObject<float[][]>();
+        PmxWriter.Write(Path.Combine(folder, "Models", "avatar.pmx"), names.Select((n, i) =>
+            new PmxWriter.Bone { Name = n, X = rest[i][0], Y = rest[i][1], Z = rest[i][2], Parent = parents[i] }).ToArray());
+        var host = Host.Start(folder, _ => { });
+        var remote = host.Spawn(20);
+        var tip = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "後髪3");
+        var head = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "頭");
+        float before = tip.position.y - head.position.y;
+        host.Tick(60);
+
+        Assert.True(tip.position.y - head.position.y < before - .01f);
+    }
+}
