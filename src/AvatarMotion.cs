@@ -33,6 +33,7 @@ namespace WKPmxAvatar
         ContactSolver contactPose;
         ObservedCrouchPose crouchPose;
         bool? observedCrouch;
+        float observedUntil = float.PositiveInfinity;
         BodyGrabAlignment bodyGrab;
         NaturalLookPose lookPose;
         readonly Dictionary<string, Transform> lookup = new Dictionary<string, Transform>(StringComparer.OrdinalIgnoreCase);
@@ -47,7 +48,7 @@ namespace WKPmxAvatar
         public float NeckYawTwist => lookPose?.NeckTwist ?? 0f;
         public float CrouchWeight => crouchPose?.Weight ?? 0f;
         public void ReadCrouch(bool crouched) => observedCrouch = crouched;
-        public void ReadCrouch(bool crouched, float until) => ReadCrouch(crouched);
+        public void ReadCrouch(bool crouched, float until) { observedCrouch = crouched; observedUntil = until; }
         public void ClearCrouch() => observedCrouch = null;
         public string NativeStatus => native?.Status ?? "Procedural remote motion";
         public bool NativeReady => native != null;
@@ -247,7 +248,8 @@ namespace WKPmxAvatar
             if (jump) { leftLeg.SwingStart = transform.TransformPoint(leftLeg.RestFoot); rightLeg.SwingStart = transform.TransformPoint(rightLeg.RestFoot); }
             bool grounded = Ground(transform.position, 0.14f, out _);
             bool ladder = leftState == 4 || rightState == 4;
-            bool crouching = observedCrouch ?? Mathf.Abs(scale.y) < horizontalScale * 0.8f;
+            // An observed value past its expiry falls back to the scale inference, as if cleared.
+            bool crouching = (Time.unscaledTime < observedUntil ? observedCrouch : null) ?? Mathf.Abs(scale.y) < horizontalScale * 0.8f;
             if (ladder) grounded = false;
             if (!grounded) airTime += dt;
             if (grounded && !wasGrounded && airTime > 0.08f && !jump) landing = Mathf.Clamp01(0.4f + Mathf.Abs(velocity.y) * 0.12f);

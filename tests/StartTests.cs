@@ -36,3 +36,30 @@ public sealed class StartTests : IDisposable
         Assert.True(File.Exists(Path.Combine(folder, "local.whiteknuckle.pmxavatar.cfg")));
     }
 }
+
+public sealed class CrouchSyncTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void ReceivedCrouchBendsTheAvatarUntilItExpires()
+    {
+        PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        var host = Host.Start(folder, _ => { });
+        var remote = host.Spawn(20);
+        var rig = remote.PlayerObject.GetComponentInChildren<AvatarMotion>(true);
+        remote.HandleExtraPlayerData(new System.Collections.Generic.Dictionary<string, string> { ["wkpmx.crouched"] = "1" });
+        host.Tick(30);
+        Assert.True(rig.CrouchWeight > .5f);
+
+        Engine.Tick(26f);
+        host.Tick(30);
+        Assert.True(rig.CrouchWeight < .01f);
+    }
+}
