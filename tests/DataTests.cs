@@ -30,7 +30,7 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
-    public void HairChainOfTheProfileRigSagsUnderGravity()
+    public void HairChainOfTheProfileRigSagsUnderGravityAndStaysOutsideTheHead()
     {
         var profile = JObject.Parse(Resource("WKPmxAvatar.PhysicsProfile.json"));
         var names = profile["Names"].ToObject<string[]>();
@@ -46,5 +46,20 @@ public sealed class DataTests : IDisposable
         host.Tick(60);
 
         Assert.True(tip.position.y - head.position.y < before - .01f);
+
+        // The head collider (bone 頭, A (0,-1,0), B (0,2,0), radius 2) keeps the hair out while the player sways and spins.
+        var hair = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Where(t => t.name == "後髪2" || t.name == "後髪3").ToArray();
+        float scale = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "後髪1").localPosition.magnitude, gap = float.MaxValue;
+        for (int frame = 0; frame < 120; frame++)
+        {
+            remote.PlayerObject.transform.SetPositionAndRotation(new Vector3(Mathf.Sin(frame * .2f) * .3f, 0, 0), Quaternion.Euler(0, frame * 12f, 0));
+            host.Tick(1);
+            foreach (var point in hair)
+            {
+                var local = head.InverseTransformPoint(point.position) / scale;
+                gap = Mathf.Min(gap, (local - new Vector3(0, Mathf.Clamp(local.y, -1, 2), 0)).magnitude - 2f);
+            }
+        }
+        Assert.True(gap > .1f, "hair reached " + gap + " from the head collider");
     }
 }
