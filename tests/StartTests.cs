@@ -63,3 +63,34 @@ public sealed class CrouchSyncTests : IDisposable
         Assert.True(rig.CrouchWeight < .01f);
     }
 }
+
+public sealed class BodyGrabTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void BodyGrabTriggerFitsTheAvatarAndIsRestoredWhenTheSettingTurnsOff()
+    {
+        PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        var host = Host.Start(folder, _ => { });
+        var remote = host.Spawn(20);
+        var trigger = remote.PlayerObject.GetComponents<CapsuleCollider>().Single(c => c.isTrigger);
+        var (center, height, radius) = (trigger.center, trigger.height, trigger.radius);
+        host.Tick(5);
+
+        Transform Bone(string name) => remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == name);
+        float span = Bone("頭").position.y - (Bone("左足首").position.y + Bone("右足首").position.y) * .5f;
+        Assert.InRange(trigger.height, span, span * 1.2f);
+        Assert.NotEqual(height, trigger.height, 3);
+
+        host.Plugin.Config.Bind("Interaction", "AlignBodyGrab", true).Value = false;
+        host.Tick(1);
+        Assert.Equal((center, height, radius), (trigger.center, trigger.height, trigger.radius));
+    }
+}

@@ -89,12 +89,14 @@ namespace WKMPMod.RemotePlayers
         public readonly Dictionary<ulong, RPContainer> Players = new Dictionary<ulong, RPContainer>();
         GameObject prefab;
 
-        /// <summary>A remote player: a body mesh and two hands, inactive as a template.</summary>
+        /// <summary>A remote player: a body mesh, the body grab trigger and two hands, inactive as a template.</summary>
         GameObject Prefab()
         {
             if (prefab != null) return prefab;
             prefab = new GameObject("RemotePlayer");
             prefab.SetActive(false);
+            var grab = prefab.AddComponent<CapsuleCollider>();
+            grab.isTrigger = true; grab.center = new Vector3(0f, 1f, 0f);
             var body = new GameObject("Body", typeof(MeshFilter), typeof(MeshRenderer));
             body.transform.SetParent(prefab.transform, false);
             for (byte side = 0; side < 2; side++)
