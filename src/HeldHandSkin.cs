@@ -8,15 +8,17 @@ namespace WKPmxAvatar;
 /// <summary>
 /// Replaces the local first-person hand sprites that the game shows while a hand holds something.
 /// Each &lt;sprite name&gt;.png in the Held folder stands in for the game sprite of that name; the
-/// replacement keeps the original pivot and world size and is shaded by the hand brightness.
-/// Restore puts every original sprite and colour back.
+/// replacement keeps the original pivot and world size. Every renderer showing custom art (these
+/// replacements and the pose sprites of FirstPersonAssets) shows the game's colour times the hand
+/// brightness; Restore puts every original sprite and the game's colour back.
 /// </summary>
 public sealed class HeldHandSkin : IDisposable
 {
     private static readonly string[] HandRendererFields = { "handSprite", "handForegroundSprite" };
     private readonly Dictionary<string, Texture2D> textures = new(StringComparer.Ordinal);
     private readonly Dictionary<Sprite, Sprite> replacements = new();
-    private readonly Dictionary<SpriteRenderer, (Sprite Sprite, Color Color)> originals = new();
+    private readonly Dictionary<SpriteRenderer, Sprite> originals = new();
+    private readonly Dictionary<SpriteRenderer, (Color Game, Color Shown)> colours = new();
     private readonly List<UnityEngine.Object> owned = new();
 
     public HeldHandSkin(string folder)
@@ -47,15 +49,17 @@ public sealed class HeldHandSkin : IDisposable
             {
                 if (hand.GetType().GetField(field)?.GetValue(hand) is not SpriteRenderer r || r == null) continue;
                 Sprite shown = r.sprite;
-                Sprite source = originals.TryGetValue(r, out var saved) && shown == Replacement(saved.Sprite) ? saved.Sprite : shown;
+                Sprite source = originals.TryGetValue(r, out Sprite saved) && shown == Replacement(saved) ? saved : shown;
                 Sprite replacement = Replacement(source);
-                if (replacement == null) continue;
-                if (!originals.ContainsKey(r) || saved.Sprite != source) originals[r] = (source, r.color);
-                r.sprite = replacement;
-                r.color = new Color(brightness, brightness, brightness, originals[r].Color.a);
+                if (replacement != null) { originals[r] = source; r.sprite = replacement; }
+                else if (shown == null || !shown.name.StartsWith("GalravanFP/", StringComparison.Ordinal)) continue;
+                // A colour other than the one shown last was set by the game: it becomes the game's colour.
+                Color game = colours.TryGetValue(r, out var colour) && r.color == colour.Shown ? colour.Game : r.color;
+                r.color = new Color(game.r * brightness, game.g * brightness, game.b * brightness, game.a);
+                colours[r] = (game, r.color);
                 seen.Add(r);
             }
-        foreach (var r in new List<SpriteRenderer>(originals.Keys)) if (!seen.Contains(r)) Restore(r);
+        foreach (var r in new List<SpriteRenderer>(colours.Keys)) if (!seen.Contains(r)) Restore(r);
     }
 
     private Sprite Replacement(Sprite original)
@@ -74,11 +78,14 @@ public sealed class HeldHandSkin : IDisposable
 
     private void Restore(SpriteRenderer r)
     {
-        var saved = originals[r]; originals.Remove(r);
-        if (r != null && replacements.TryGetValue(saved.Sprite, out Sprite replacement) && r.sprite == replacement) { r.sprite = saved.Sprite; r.color = saved.Color; }
+        var colour = colours[r]; colours.Remove(r);
+        bool held = originals.TryGetValue(r, out Sprite saved); originals.Remove(r);
+        if (r == null) return;
+        if (held && r.sprite == Replacement(saved)) r.sprite = saved;
+        if (r.color == colour.Shown) r.color = colour.Game;
     }
 
-    public void Restore() { foreach (var r in new List<SpriteRenderer>(originals.Keys)) Restore(r); }
+    public void Restore() { foreach (var r in new List<SpriteRenderer>(colours.Keys)) Restore(r); }
 
     public void Dispose()
     {
