@@ -190,6 +190,7 @@ namespace WKPmxAvatar
             ItemGripProfiles.Load(Path.Combine(baseFolder, "item-grips.json"), Warn);
             RenderingResources = new EndfieldResources(Path.Combine(baseFolder, "Rendering"));
             EndfieldEnabled.SettingChanged += (_, __) => SyncAppearance();
+            UnlitTextures.SettingChanged += (_, __) => SetUnlit(UnlitTextures.Value);
             SceneLighting.SettingChanged += (_, __) => SyncAppearance();
             ambientFloor.SettingChanged += (_, __) => SyncAppearance();
             minimumVisibility.SettingChanged += (_, __) => SyncAppearance();

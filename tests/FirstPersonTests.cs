@@ -7,7 +7,7 @@ using Xunit;
 public sealed class FirstPersonTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-    static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGP4DwQACfsD/fteaysAAAAASUVORK5CYII=");
+    internal static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGP4DwQACfsD/fteaysAAAAASUVORK5CYII=");
 
     public void Dispose()
     {

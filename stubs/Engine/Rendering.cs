@@ -461,13 +461,35 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public struct Ray { public Vector3 origin, direction; public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; } }
 
-    /// <summary>Bundles of compiled engine assets cannot be read without the engine: loading fails.</summary>
+    /// <summary>
+    /// Bundles of compiled engine assets cannot be read without the engine. On this stand-in a bundle
+    /// file is a plain-text listing of its assets, one a line: "shader &lt;asset path&gt;" or
+    /// "material &lt;name&gt; &lt;keyword&gt; ...". Any other file fails to load, as a corrupt archive does.
+    /// </summary>
     public sealed class AssetBundle : Object
     {
-        public static AssetBundle LoadFromFile(string path) { if (!File.Exists(path)) Debug.LogError("Unable to open archive file: " + path); return null; }
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public void Unload(bool unloadAllLoadedObjects) { destroyed = true; }
+        readonly List<Object> assets = new List<Object>();
+        public static AssetBundle LoadFromFile(string path)
+        {
+            if (!File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
+            var bundle = new AssetBundle { name = Path.GetFileName(path) };
+            foreach (var line in File.ReadAllLines(path))
+            {
+                var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                if (words.Length == 2 && words[0] == "shader") bundle.assets.Add(new Shader { name = words[1] });
+                else if (words.Length >= 2 && words[0] == "material") bundle.assets.Add(new Material((Shader)null) { name = words[1], shaderKeywords = words.Skip(2).ToArray() });
+                else { Debug.LogError("Unable to read header from archive file: " + path); return null; }
+            }
+            return bundle;
+        }
+        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
+        public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            destroyed = true;
+            if (unloadAllLoadedObjects) foreach (var asset in assets) asset.destroyed = true;
+        }
     }
 }
 
