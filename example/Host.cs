@@ -7,6 +7,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using WKMPMod.Core;
+using WKMPMod.Data;
 using WKMPMod.NetWork;
 using WKMPMod.RemotePlayers;
 using WKPmxAvatar;
@@ -39,4 +40,28 @@ public sealed class Host
     public RPContainer Spawn(ulong id) => Core.Players.PlayerAdd(id);
 
     public void Tick(int frames) { for (int i = 0; i < frames; i++) Engine.Tick(); }
+
+    /// <summary>
+    /// The level's floor, a box collider on the given layer, under a remote player at height 0: its
+    /// top lies at the feet, 1.125 below the player's root (the plug-in's FeetOffset default).
+    /// </summary>
+    public static BoxCollider Floor(int layer = 0)
+    {
+        var floor = new GameObject("Floor", typeof(BoxCollider)) { layer = layer };
+        floor.transform.position = new Vector3(0f, -1.625f, 0f);
+        var box = floor.GetComponent<BoxCollider>();
+        box.size = new Vector3(500f, 1f, 500f);
+        return box;
+    }
+
+    /// <summary>The mod receives one pose a frame for a remote player moving at the given velocity, facing its way.</summary>
+    public void Walk(RPContainer remote, Vector3 velocity, int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            var data = new PlayerData { playId = remote.PlayerId, Position = remote.PlayerObject.transform.position + velocity * Time.deltaTime, Rotation = Quaternion.LookRotation(velocity) };
+            remote.HandlePlayerData(ref data);
+            Tick(1);
+        }
+    }
 }

@@ -94,3 +94,40 @@ public sealed class BodyGrabTests : IDisposable
         Assert.Equal((center, height, radius), (trigger.center, trigger.height, trigger.radius));
     }
 }
+
+public sealed class MotionTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void RemotePlayerWalkingOverTheFloorGroundsTheAvatarAndSwingsItsThigh()
+    {
+        PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        var host = Host.Start(folder, _ => { });
+        var floor = Host.Floor();
+        var remote = host.Spawn(20);
+        var rig = remote.PlayerObject.GetComponentInChildren<AvatarMotion>(true);
+        var thigh = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "左足");
+        host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
+        var first = thigh.localRotation;
+        float swing = 0f;
+        for (int frame = 0; frame < 60; frame++)
+        {
+            host.Walk(remote, new Vector3(0f, 0f, 1.6f), 1);
+            swing = Mathf.Max(swing, Quaternion.Angle(first, thigh.localRotation));
+        }
+        Assert.Equal("Walking", rig.CurrentState);
+        Assert.True(swing > 10f, "thigh swung " + swing + "°");
+
+        // Layer 2 lies outside GroundLayerMask's default.
+        floor.gameObject.layer = 2;
+        host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
+        Assert.Equal("Falling", rig.CurrentState);
+    }
+}

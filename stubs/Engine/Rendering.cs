@@ -448,14 +448,58 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
     }
 
-    /// <summary>No physics world is simulated here: there are no colliders to hit.</summary>
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+
+    /// <summary>
+    /// No physics world is simulated here: rays are tested against the box colliders of active
+    /// objects, plain geometry, nearest hit first. A ray that starts inside a box does not hit it.
+    /// </summary>
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction query) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction query) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction query) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, query);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var found = Hits(origin, direction, maxDistance, layerMask, query).Take(results.Length).ToArray();
+            found.CopyTo(results, 0);
+            return found.Length;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            hit = Hits(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).FirstOrDefault();
+            return hit.collider != null;
+        }
+
+        static IEnumerable<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            direction = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var box in Object.FindObjectsOfType<BoxCollider>())
+            {
+                if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0 || (box.isTrigger && query == QueryTriggerInteraction.Ignore)) continue;
+                // Slab test in the box's space; the local ray keeps the world distance as its parameter.
+                var t = box.transform;
+                Vector3 o = t.InverseTransformPoint(origin) - box.center, d = t.InverseTransformVector(direction), normal = Vector3.zero;
+                float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+                bool miss = false;
+                for (int axis = 0; axis < 3 && !miss; axis++)
+                {
+                    float half = Mathf.Abs(box.size[axis]) * .5f;
+                    if (Mathf.Abs(d[axis]) < 1e-9f) { miss = Mathf.Abs(o[axis]) > half; continue; }
+                    float a = (-half - o[axis]) / d[axis], b = (half - o[axis]) / d[axis];
+                    if (Mathf.Min(a, b) > enter) { enter = Mathf.Min(a, b); normal = Vector3.zero; normal[axis] = d[axis] > 0 ? -1f : 1f; }
+                    exit = Mathf.Min(exit, Mathf.Max(a, b));
+                }
+                if (miss || enter < 0f || enter > exit || enter > maxDistance) continue;
+                hits.Add(new RaycastHit { point = origin + direction * enter, normal = t.TransformDirection(normal), distance = enter, collider = box });
+            }
+            return hits.OrderBy(h => h.distance);
+        }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }

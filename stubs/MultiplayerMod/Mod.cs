@@ -79,7 +79,12 @@ namespace WKMPMod.RemotePlayers
             return true;
         }
 
-        public void HandlePlayerData(ref PlayerData data) { }
+        /// <summary>Applies a received pose to the remote player, as the mod does.</summary>
+        public void HandlePlayerData(ref PlayerData data)
+        {
+            if (PlayerObject == null) return;
+            PlayerObject.transform.SetPositionAndRotation(data.Position, data.Rotation);
+        }
         public bool ApplyMemberData(Dictionary<string, string> data) => data != null;
         public void HandleExtraPlayerData(Dictionary<string, string> data) { }
     }
@@ -95,8 +100,7 @@ namespace WKMPMod.RemotePlayers
             if (prefab != null) return prefab;
             prefab = new GameObject("RemotePlayer");
             prefab.SetActive(false);
-            var grab = prefab.AddComponent<CapsuleCollider>();
-            grab.isTrigger = true; grab.center = new Vector3(0f, 1f, 0f);
+            prefab.AddComponent<CapsuleCollider>().isTrigger = true;
             var body = new GameObject("Body", typeof(MeshFilter), typeof(MeshRenderer));
             body.transform.SetParent(prefab.transform, false);
             for (byte side = 0; side < 2; side++)

@@ -1,5 +1,6 @@
 // Stand-in for the multiplayer mod's shared assembly (WKMultiPlayerMod.Shared): the player data
-// packet and the tick timer. Plain stand-in, not the mod: only the members the plug-in reads.
+// packet and the tick timer. Plain stand-in, not the mod: the members the plug-in reads and the
+// remote player's pose that the mod applies.
 namespace WKMPMod.Data
 {
     public class HandData { public int interactState; }
@@ -7,6 +8,8 @@ namespace WKMPMod.Data
     public struct PlayerData
     {
         public ulong playId;
+        public UnityEngine.Vector3 Position;
+        public UnityEngine.Quaternion Rotation;
         public HandData LeftHand, RightHand;
         public bool IsTeleport;
     }
