@@ -105,10 +105,13 @@ public sealed class MotionTests : IDisposable
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
     }
 
-    [Fact]
-    public void RemotePlayerWalkingOverTheFloorGroundsTheAvatarAndSwingsItsThigh()
+    [Theory]
+    [InlineData(false, "Walking", "Falling")]
+    [InlineData(true, "Remote original: Ground", "Remote original: Falling")]
+    public void RemotePlayerWalkingOverTheFloorGroundsTheAvatarAndSwingsItsThigh(bool nativeClips, string walking, string falling)
     {
         PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        if (nativeClips) PmxWriter.HumanoidClips(Path.Combine(folder, "Motions"));
         var host = Host.Start(folder, _ => { });
         var floor = Host.Floor();
         var remote = host.Spawn(20);
@@ -122,12 +125,12 @@ public sealed class MotionTests : IDisposable
             host.Walk(remote, new Vector3(0f, 0f, 1.6f), 1);
             swing = Mathf.Max(swing, Quaternion.Angle(first, thigh.localRotation));
         }
-        Assert.Equal("Walking", rig.CurrentState);
+        Assert.StartsWith(walking, rig.CurrentState);
         Assert.True(swing > 10f, "thigh swung " + swing + "°");
 
         // Layer 2 lies outside GroundLayerMask's default.
         floor.gameObject.layer = 2;
         host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
-        Assert.Equal("Falling", rig.CurrentState);
+        Assert.StartsWith(falling, rig.CurrentState);
     }
 }

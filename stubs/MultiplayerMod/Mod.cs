@@ -4,6 +4,7 @@
 // member data is kept in memory, and the host asks the manager to spawn or remove remote players,
 // which calls the same methods that the plug-in hooks.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using WKMPMod.Data;
@@ -64,6 +65,24 @@ namespace WKMPMod.RemotePlayers
         public byte handType;
         GameObject _item;
         string _itemPrefabName;
+
+        /// <summary>
+        /// The pick-up and drop step: the hand holds a plain item of the named prefab (a small box
+        /// mesh, as the game's item carries), replaced when the name changes and gone when it is empty.
+        /// </summary>
+        public void HandleHandData(HandData data)
+        {
+            string name = data?.itemPrefabName ?? "";
+            if (name == (_itemPrefabName ?? "")) return;
+            if (_item != null) Destroy(_item);
+            _item = null; _itemPrefabName = name;
+            if (name.Length == 0) return;
+            var mesh = new Mesh { name = name, vertices = Enumerable.Range(0, 8).Select(c => new Vector3((c & 1) * .05f, (c >> 1 & 1) * .05f, (c >> 2) * .3f)).ToArray() };
+            mesh.RecalculateBounds();
+            _item = new GameObject(name + "(Clone)", typeof(MeshFilter), typeof(MeshRenderer));
+            _item.GetComponent<MeshFilter>().sharedMesh = mesh;
+            _item.transform.SetParent(transform, false);
+        }
     }
 
     public class RPContainer
@@ -84,6 +103,7 @@ namespace WKMPMod.RemotePlayers
         {
             if (PlayerObject == null) return;
             PlayerObject.transform.SetPositionAndRotation(data.Position, data.Rotation);
+            foreach (var hand in PlayerObject.GetComponentsInChildren<RemoteHand>(true)) hand.HandleHandData(hand.handType == 0 ? data.LeftHand : data.RightHand);
         }
         public bool ApplyMemberData(Dictionary<string, string> data) => data != null;
         public void HandleExtraPlayerData(Dictionary<string, string> data) { }
@@ -107,6 +127,7 @@ namespace WKMPMod.RemotePlayers
             {
                 var hand = new GameObject(side == 0 ? "LeftHand" : "RightHand");
                 hand.transform.SetParent(prefab.transform, false);
+                hand.transform.localPosition = new Vector3(side == 0 ? -.3f : .3f, 0f, .4f);
                 hand.AddComponent<RemoteHand>().handType = side;
             }
             return prefab;

@@ -3,7 +3,8 @@
 // remote player's pose that the mod applies.
 namespace WKMPMod.Data
 {
-    public class HandData { public int interactState; }
+    /// <summary>One hand's state; itemPrefabName names the held item's prefab, empty when the hand holds none.</summary>
+    public class HandData { public int interactState; public string itemPrefabName = ""; }
 
     public struct PlayerData
     {
