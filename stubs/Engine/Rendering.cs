@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine's rendering and asset types (Mesh, Material, Shader, textures, sprites,
-// renderers, lights, render settings, light probes, asset bundles) and for UnityEngine.Rendering.
-// Plain stand-in of the engine, not the engine: nothing is drawn. Data the code sets is kept and
-// read back; image decoding hands on to StbImageSharp so a real PNG or JPEG gives real pixels.
+// renderers, lights, render settings, light probes, asset bundles), colliders and raycasts, and for
+// UnityEngine.Rendering. Plain stand-in of the engine, not the engine: nothing is drawn. Data the
+// code sets is kept and read back; image decoding hands on to StbImageSharp so a real PNG or JPEG
+// gives real pixels. A bundle file is, on this stand-in, a plain-text listing of its shaders and
+// materials (see AssetBundle); rays are tested against box colliders, with no physics simulated.
 using System;
 using System.Collections.Generic;
 using System.IO;
