@@ -6,16 +6,8 @@ using UnityEngine;
 using WKPmxAvatar;
 using Xunit;
 
-public sealed class DataTests : IDisposable
+public sealed class DataTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     static string Resource(string name)
     {
         using var stream = typeof(Plugin).Assembly.GetManifestResourceStream(name);

@@ -4,17 +4,8 @@ using UnityEngine;
 using WKPmxAvatar;
 using Xunit;
 
-public sealed class FirstPersonTests : IDisposable
+public sealed class FirstPersonTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-    internal static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGP4DwQACfsD/fteaysAAAAASUVORK5CYII=");
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     static Sprite GameSprite(string name)
     {
         var sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(.5f, .5f), 100f);

@@ -6,17 +6,8 @@ using WKMPMod.Data;
 using WKPmxAvatar;
 using Xunit;
 
-public sealed class HeldItemTests : IDisposable
+public sealed class HeldItemTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-    readonly StringWriter log = new StringWriter();
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void ItemHeldThroughTheModSitsAtTheAvatarsPalmAndGoesWhenDropped()
     {

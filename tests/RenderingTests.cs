@@ -5,22 +5,13 @@ using UnityEngine;
 using WKPmxAvatar;
 using Xunit;
 
-public sealed class RenderingTests : IDisposable
+public sealed class RenderingTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-    readonly StringWriter log = new StringWriter();
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void ExperimentalMaterialsAndUnlitModeFollowTheirSettings()
     {
         var rendering = Directory.CreateDirectory(Path.Combine(folder, "Rendering")).FullName;
-        File.WriteAllBytes(Path.Combine(rendering, "cloth.png"), FirstPersonTests.Png);
+        File.WriteAllBytes(Path.Combine(rendering, "cloth.png"), Png);
         var records = new[] { "cloth_01", "cloth_02", "cloth_03", "face_01", "eyebrow_01", "body_01", "hair_01", "hair_02", "iris_01" }.Select(suffix =>
             "{\"name\":\"M_actor_wulfa_" + suffix + "\",\"keywords\":[\"_NORMALMAP\"],\"floats\":{},\"colors\":{},\"textures\":[{\"slot\":\"_MainTex\",\"texture\":\"cloth\"}]}");
         File.WriteAllText(Path.Combine(rendering, "rossi-original-materials.json"), "{\"materials\":[" + string.Join(",", records) +

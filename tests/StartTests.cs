@@ -7,17 +7,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public sealed class StartTests : IDisposable
+public sealed class StartTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-    readonly StringWriter log = new StringWriter();
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void StartAttachesTheModelToASpawnedRemotePlayer()
     {
@@ -37,16 +28,8 @@ public sealed class StartTests : IDisposable
     }
 }
 
-public sealed class CrouchSyncTests : IDisposable
+public sealed class CrouchSyncTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void ReceivedCrouchBendsTheAvatarUntilItExpires()
     {
@@ -64,16 +47,8 @@ public sealed class CrouchSyncTests : IDisposable
     }
 }
 
-public sealed class BodyGrabTests : IDisposable
+public sealed class BodyGrabTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void BodyGrabTriggerFitsTheAvatarAndIsRestoredWhenTheSettingTurnsOff()
     {
@@ -95,16 +70,8 @@ public sealed class BodyGrabTests : IDisposable
     }
 }
 
-public sealed class MotionTests : IDisposable
+public sealed class MotionTests : HostTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        Engine.Reset();
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
     [Theory]
     [InlineData(false, "Walking", "Falling")]
     [InlineData(true, "Remote original: Ground", "Remote original: Falling")]

@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+/// <summary>Test base: a fresh plug-in folder and log per test, removed with every engine object afterwards.</summary>
+public abstract class HostTest : IDisposable
+{
+    protected readonly string folder = Path.Combine(Path.GetTempPath(), "wkpmx-" + Guid.NewGuid().ToString("N"));
+    protected readonly StringWriter log = new StringWriter();
+    /// <summary>A 1×1 white PNG.</summary>
+    protected static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGP4DwQACfsD/fteaysAAAAASUVORK5CYII=");
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+}
