@@ -13,6 +13,8 @@ public sealed class FirstPersonAssets : IDisposable
     /// constructor throw.
     /// </summary>
     public static readonly string[] Poses = { "normal", "open", "grab", "crouch", "sprint" };
+    /// <summary>Names every pose sprite made here, so other hand skins can tell this custom art by name.</summary>
+    public const string PoseSpritePrefix = "GalravanFP/";
     private readonly Dictionary<string, Texture2D> textures = new();
     private readonly Dictionary<string, Sprite> sprites = new();
     private readonly Dictionary<Sprite, Sprite> originals = new();
@@ -69,7 +71,7 @@ public sealed class FirstPersonAssets : IDisposable
         // gives 400, so the sprite spans 2.56 by 1.28 units.
         float ppu = Mathf.Max(replacement.width / (r.width / original.pixelsPerUnit * scale), replacement.height / (r.height / original.pixelsPerUnit * scale));
         cached = Sprite.Create(replacement, new Rect(0, 0, replacement.width, replacement.height), pivot, ppu, 0, SpriteMeshType.FullRect);
-        cached.name = "GalravanFP/" + pose; owned.Add(cached); sprites[key] = cached; originals[cached] = original;
+        cached.name = PoseSpritePrefix + pose; owned.Add(cached); sprites[key] = cached; originals[cached] = original;
         return cached;
     }
     public bool IsHand(Sprite s) => s != null && originals.ContainsKey(s);

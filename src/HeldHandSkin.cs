@@ -52,7 +52,7 @@ public sealed class HeldHandSkin : IDisposable
                 Sprite source = originals.TryGetValue(r, out Sprite saved) && shown == Replacement(saved) ? saved : shown;
                 Sprite replacement = Replacement(source);
                 if (replacement != null) { originals[r] = source; r.sprite = replacement; }
-                else if (shown == null || !shown.name.StartsWith("GalravanFP/", StringComparison.Ordinal)) continue;
+                else if (shown == null || !shown.name.StartsWith(FirstPersonAssets.PoseSpritePrefix, StringComparison.Ordinal)) continue;
                 // A colour other than the one shown last was set by the game: it becomes the game's colour.
                 Color game = colours.TryGetValue(r, out var colour) && r.color == colour.Shown ? colour.Game : r.color;
                 r.color = new Color(game.r * brightness, game.g * brightness, game.b * brightness, game.a);
