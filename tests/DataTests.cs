@@ -32,16 +32,16 @@ public sealed class DataTests : HostTest
             new PmxWriter.Bone { Name = n, X = rest[i][0], Y = rest[i][1], Z = rest[i][2], Parent = parents[i] }).ToArray());
         var host = Host.Start(folder, _ => { });
         var remote = host.Spawn(20);
-        var tip = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "後髪3");
-        var head = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "頭");
+        var tip = Bone(remote, "後髪3");
+        var head = Bone(remote, "頭");
         float before = tip.position.y - head.position.y;
         host.Tick(60);
 
         Assert.True(tip.position.y - head.position.y < before - .01f);
 
         // The head collider (bone 頭, A (0,-1,0), B (0,2,0), radius 2) keeps the hair out while the player sways and spins.
-        var hair = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Where(t => t.name == "後髪2" || t.name == "後髪3").ToArray();
-        float scale = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "後髪1").localPosition.magnitude, gap = float.MaxValue;
+        var hair = new[] { Bone(remote, "後髪2"), tip };
+        float scale = Bone(remote, "後髪1").localPosition.magnitude, gap = float.MaxValue;
         for (int frame = 0; frame < 120; frame++)
         {
             remote.PlayerObject.transform.SetPositionAndRotation(new Vector3(Mathf.Sin(frame * .2f) * .3f, 0, 0), Quaternion.Euler(0, frame * 12f, 0));

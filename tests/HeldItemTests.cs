@@ -20,7 +20,7 @@ public sealed class HeldItemTests : HostTest
         host.Tick(2);
         var rig = remote.PlayerObject.GetComponentInChildren<AvatarMotion>(true);
         Assert.True(rig.NativeReady, log.ToString());
-        var finger = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "右中指２");
+        var finger = Bone(remote, "右中指２");
         void Send(string item)
         {
             var data = new PlayerData { Position = remote.PlayerObject.transform.position, Rotation = Quaternion.identity, LeftHand = new HandData(), RightHand = new HandData { itemPrefabName = item } };

@@ -59,8 +59,7 @@ public sealed class BodyGrabTests : HostTest
         var (center, height, radius) = (trigger.center, trigger.height, trigger.radius);
         host.Tick(5);
 
-        Transform Bone(string name) => remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == name);
-        float span = Bone("頭").position.y - (Bone("左足首").position.y + Bone("右足首").position.y) * .5f;
+        float span = Bone(remote, "頭").position.y - (Bone(remote, "左足首").position.y + Bone(remote, "右足首").position.y) * .5f;
         Assert.InRange(trigger.height, span, span * 1.2f);
         Assert.NotEqual(height, trigger.height, 3);
 
@@ -83,7 +82,7 @@ public sealed class MotionTests : HostTest
         var floor = Host.Floor();
         var remote = host.Spawn(20);
         var rig = remote.PlayerObject.GetComponentInChildren<AvatarMotion>(true);
-        var thigh = remote.PlayerObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == "左足");
+        var thigh = Bone(remote, "左足");
         host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
         var first = thigh.localRotation;
         float swing = 0f;
