@@ -317,7 +317,7 @@ namespace WKPmxAvatar {
                 // 2000, 2450 and 3000 are Unity's Geometry, AlphaTest and Transparent queues, so
                 // cutout draws after opaque and transparent draws last.
                 mat.renderQueue = transparent ? 3000 : cutout ? 2450 : 2000;
-                mat.SetShaderPassEnabled("ShadowCaster", !transparent && surface != MaterialSurface.Opaque);
+                mat.SetShaderPassEnabled("ShadowCaster", !transparent);
                 // Outside encoded mode the emission colour is black, so the emission map set next
                 // adds nothing.
                 if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", encodedLit ? new Color(tint.r, tint.g, tint.b, 1f) : Color.black);

@@ -211,8 +211,10 @@ namespace WKPmxAvatar
             if (a != b && mix > 0f)
             {
                 for (int i = 0; i < bones.Length; i++) { firstP[i] = bones[i].localPosition; firstQ[i] = bones[i].localRotation; }
+                Vector3 firstOffset = motion.transform.localPosition;
                 motion.SampleExternal(b, phase, true);
                 for (int i = 0; i < bones.Length; i++) { bones[i].localPosition = Vector3.Lerp(firstP[i], bones[i].localPosition, mix); bones[i].localRotation = Quaternion.Slerp(firstQ[i], bones[i].localRotation, mix); }
+                motion.transform.localPosition = Vector3.Lerp(firstOffset, motion.transform.localPosition, mix);
             }
             for (int i = 0; i < bones.Length; i++) { bones[i].localPosition = Vector3.Lerp(baseP[i], bones[i].localPosition, weight); bones[i].localRotation = Quaternion.Slerp(baseQ[i], bones[i].localRotation, weight); }
             motion.transform.localPosition = Vector3.Lerp(motionOffset, motion.transform.localPosition, weight);

@@ -256,7 +256,7 @@ namespace WKPmxAvatar
                 if (cutout) mat.EnableKeyword("_ALPHATEST_ON");
                 mat.SetOverrideTag("RenderType", transparent ? "Transparent" : (cutout ? "TransparentCutout" : "Opaque"));
                 mat.renderQueue = transparent ? (int)UnityEngine.Rendering.RenderQueue.Transparent : (cutout ? (int)UnityEngine.Rendering.RenderQueue.AlphaTest : (int)UnityEngine.Rendering.RenderQueue.Geometry);
-                mat.SetShaderPassEnabled("ShadowCaster", !transparent && surface != MaterialSurface.Opaque);
+                mat.SetShaderPassEnabled("ShadowCaster", !transparent);
                 if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", zeroTintEmissive ? new Color(albedo.r, albedo.g, albedo.b, 1f) : Color.black);
                 if (mat.HasProperty("_EmissionMap")) mat.SetTexture("_EmissionMap", maps[i]);
                 if (zeroTintEmissive)

@@ -105,6 +105,9 @@ namespace WKPmxAvatar
                 initialized = true; gait.Reset(); backDodge?.Reset();
                 offContact = airTime = lastDownSpeed = 0;
                 Change(hanging ? RemoteMotionPhase.Suspended : (contact && verticalSpeed < .5f ? RemoteMotionPhase.Ground : (verticalSpeed > .3f ? RemoteMotionPhase.Rising : RemoteMotionPhase.Falling)));
+                // The fade counts as done, so later frames do not blend back toward the snapshot
+                // taken before the reset.
+                blendTime = .10f;
                 // Zeroing speed keeps the teleport distance out of the gait and picks air clips at
                 // the standstill tier.
                 rawSpeed = 0; speed = 0; ChooseAir(speed, forward);

@@ -37,6 +37,7 @@ public sealed class RenderingTests : HostTest
         var skin = renderer.sharedMaterials[Array.IndexOf(names, "肌")];
         Assert.Equal("肌", skin.name);
         Assert.True(skin.IsKeywordEnabled("_EMISSION"));
+        Assert.True(skin.GetShaderPassEnabled("ShadowCaster"));
 
         host.Plugin.Config.Bind("Rendering", "UnlitTextures", true).Value = false;
         Assert.False(skin.IsKeywordEnabled("_EMISSION"));

@@ -99,4 +99,26 @@ public sealed class MotionTests : HostTest
         host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
         Assert.StartsWith(falling, rig.CurrentState);
     }
+    [Fact]
+    public void TeleportShowsTheNewNativePoseWithoutFadingBackToTheOldOne()
+    {
+        PmxWriter.Humanoid(Path.Combine(folder, "Models", "avatar.pmx"));
+        PmxWriter.HumanoidClips(Path.Combine(folder, "Motions"));
+        var host = Host.Start(folder, _ => { });
+        Host.Floor();
+        var remote = host.Spawn(20);
+        var thigh = Bone(remote, "左足");
+        var rest = thigh.localRotation;
+        host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
+        for (int frame = 0; frame < 60 && Quaternion.Angle(rest, thigh.localRotation) < 10f; frame++) host.Walk(remote, new Vector3(0f, 0f, 1.6f), 1);
+        var striding = thigh.localRotation;
+
+        var data = new WKMPMod.Data.PlayerData { playId = remote.PlayerId, Position = remote.PlayerObject.transform.position + new Vector3(10f, 0f, 0f), Rotation = Quaternion.identity };
+        remote.HandlePlayerData(ref data);
+        host.Tick(1);
+        var landed = thigh.localRotation;
+        host.Tick(1);
+        Assert.True(Quaternion.Angle(striding, landed) > 5f);
+        Assert.True(Quaternion.Angle(landed, thigh.localRotation) < 1f, "moved " + Quaternion.Angle(landed, thigh.localRotation) + "° back toward the stride");
+    }
 }
