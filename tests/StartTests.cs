@@ -113,9 +113,8 @@ public sealed class MotionTests : HostTest
         for (int frame = 0; frame < 60 && Quaternion.Angle(rest, thigh.localRotation) < 10f; frame++) host.Walk(remote, new Vector3(0f, 0f, 1.6f), 1);
         var striding = thigh.localRotation;
 
-        var data = new WKMPMod.Data.PlayerData { playId = remote.PlayerId, Position = remote.PlayerObject.transform.position + new Vector3(10f, 0f, 0f), Rotation = Quaternion.identity };
-        remote.HandlePlayerData(ref data);
-        host.Tick(1);
+        // One frame's step of 10 units is a teleport.
+        host.Walk(remote, new Vector3(10f / Time.deltaTime, 0f, 0f), 1);
         var landed = thigh.localRotation;
         host.Tick(1);
         Assert.True(Quaternion.Angle(striding, landed) > 5f);
