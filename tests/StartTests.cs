@@ -99,6 +99,7 @@ public sealed class MotionTests : HostTest
         host.Walk(remote, new Vector3(0f, 0f, 1.6f), 30);
         Assert.StartsWith(falling, rig.CurrentState);
     }
+
     [Fact]
     public void TeleportShowsTheNewNativePoseWithoutFadingBackToTheOldOne()
     {
