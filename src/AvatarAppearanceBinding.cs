@@ -61,7 +61,7 @@ public sealed class AvatarAppearanceBinding : MonoBehaviour
         // Unless Experimental matches Baseline in length and MappedSlots has exactly 12 entries,
         // the baseline set stays on even when Enabled is set.
         bool wanted = AppearanceOptions.Enabled && Experimental != null
-            && Experimental.Length == Baseline.Length && MappedSlots != null && MappedSlots.Length == 12;
+            && Experimental.Length == Baseline.Length && MappedSlots != null && MappedSlots.Length == EndfieldResources.ExpectedMappedCount;
         bool coordinatedWhite = AppearanceOptions.SceneLighting && AppearanceOptions.EyeCoherence;
         if (force || applied != wanted || coordinatedWhiteApplied != coordinatedWhite)
         {
@@ -117,20 +117,18 @@ public sealed class AvatarAppearanceBinding : MonoBehaviour
         // 0.04 and 4.8.
         float exposure = Mathf.Clamp(AppearanceOptions.Exposure, 0.1f, 4f) * Mathf.Clamp(AppearanceOptions.Brightness, 0.40f, 1.20f);
         block ??= new MaterialPropertyBlock();
-        bool sceneAmbient = sampleScene;
         // Short-circuiting means PrepareEyeContext, which changes Face and the iris material, runs
         // only when both flags are on.
-        bool eyeContextPrepared = sceneAmbient && AppearanceOptions.EyeFaceContext && PrepareEyeContext();
+        bool eyeContextPrepared = sampleScene && AppearanceOptions.EyeFaceContext && PrepareEyeContext();
         bool shadowFeatherPrepared = sampleScene && AppearanceOptions.EyeShadowFeather && PrepareEyeShadow();
         // Face is refreshed after PrepareEyeContext has set its extra material indices.
         if (eyeContextPrepared) Face.Refresh();
         Texture scenePhysicalReflection = null;
         Vector4 scenePhysicalDecode = Vector4.zero, scenePhysicalParameters = Vector4.zero;
-        if (sceneAmbient)
+        if (sampleScene)
         {
             ambientFaces ??= new Vector4[6];
-            // probeColors was filled by SampleScene earlier in this same call, because
-            // sceneAmbient equals sampleScene.
+            // probeColors was filled by SampleScene earlier in this same call.
             for (int f = 0; f < ambientFaces.Length; f++) ambientFaces[f] = probeColors[f] * exposure;
             scenePhysicalReflection = SceneReflection(out scenePhysicalDecode, out scenePhysicalParameters, exposure);
         }
@@ -144,25 +142,25 @@ public sealed class AvatarAppearanceBinding : MonoBehaviour
             if (material.HasProperty("_ShadowFeatherEnabled"))
                 block.SetFloat("_ShadowFeatherEnabled", shadowFeatherPrepared && slot == shadowIndex ? 1f : 0f);
             if (material.HasProperty("_LinearShadowBlendEnabled"))
-                block.SetFloat("_LinearShadowBlendEnabled", sceneAmbient && AppearanceOptions.EyeCoherence ? 1f : 0f);
+                block.SetFloat("_LinearShadowBlendEnabled", sampleScene && AppearanceOptions.EyeCoherence ? 1f : 0f);
             if (material.HasProperty("_EyeDiffuseContextBlend"))
                 block.SetFloat("_EyeDiffuseContextBlend",
-                    sceneAmbient && AppearanceOptions.EyeCoherence && Baseline[slot].name == "目" ? 1f : 0f);
+                    sampleScene && AppearanceOptions.EyeCoherence && Baseline[slot].name == "目" ? 1f : 0f);
             if (material.HasProperty("_EyeFaceContextEnabled"))
                 block.SetFloat("_EyeFaceContextEnabled", eyeContextPrepared && slot == irisIndex ? 1f : 0f);
             if (material.HasProperty("_EyeReflectionAdaptEnabled"))
                 block.SetFloat("_EyeReflectionAdaptEnabled",
-                    sceneAmbient && Baseline[slot].name == "目" ? 1f : 0f);
+                    sampleScene && Baseline[slot].name == "目" ? 1f : 0f);
             if (material.HasProperty("_SceneAmbientEnabled"))
             {
                 block.SetVector("_ReferenceLightColor", direct * exposure);
                 block.SetVector("_ReferenceAmbient", ambient * exposure);
-                block.SetFloat("_SceneAmbientEnabled", sceneAmbient ? 1f : 0f);
+                block.SetFloat("_SceneAmbientEnabled", sampleScene ? 1f : 0f);
                 // ambientFaces is only filled when scene ambient is on, so it is sent only then.
-                if (sceneAmbient) block.SetVectorArray("_SceneAmbientFaces", ambientFaces);
+                if (sampleScene) block.SetVectorArray("_SceneAmbientFaces", ambientFaces);
                 if (material.HasProperty("_MinimumVisibilityColor"))
                     block.SetVector("_MinimumVisibilityColor",
-                        sceneAmbient ? CoolVisibilityFloor() : Vector4.zero);
+                        sampleScene ? CoolVisibilityFloor() : Vector4.zero);
             }
             else
             {

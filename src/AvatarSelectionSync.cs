@@ -117,12 +117,12 @@ public sealed class AvatarSelectionSync : UnityEngine.MonoBehaviour
         if (id == 0) return;
         // Writes only when the lobby's stored value differs. Published and the timer advance
         // either way.
-        if (ReadMember(id) != model) setMember.Invoke(currentNetwork, new object[] { "wkpmx.avatar.v1", model });
+        if (ReadMember(id) != model) setMember.Invoke(currentNetwork, new object[] { ModelCatalog.WireKey, model });
         published = model;
         nextPublish = UnityEngine.Time.unscaledTime + 5f;
     }
 
-    private string ReadMember(ulong id) => getMember.Invoke(currentNetwork, new object[] { id, "wkpmx.avatar.v1" }) as string;
+    private string ReadMember(ulong id) => getMember.Invoke(currentNetwork, new object[] { id, ModelCatalog.WireKey }) as string;
 
     private ulong Id(object container)
     {
@@ -150,7 +150,7 @@ public sealed class AvatarSelectionSync : UnityEngine.MonoBehaviour
 
     private void ApplyMember(object container, Dictionary<string, string> data)
     {
-        if (data == null || !data.TryGetValue("wkpmx.avatar.v1", out var model) || !ModelCatalog.ValidId(model) || !SyncSession()) return;
+        if (data == null || !data.TryGetValue(ModelCatalog.WireKey, out var model) || !ModelCatalog.ValidId(model) || !SyncSession()) return;
         var id = Id(container);
         if (id == 0 || Owner.IsRetiredContainer(container)) return;
 

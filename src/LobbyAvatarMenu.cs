@@ -54,7 +54,7 @@ public sealed class LobbyAvatarMenu:MonoBehaviour{
  void Build(){
   ButtonAt(transform,"OpenAvatarPicker","AVATAR",Vector2.one,Vector2.one,new Vector2(-22,-20),new Vector2(220,44),Open);
   modal=Box("AvatarPickerOverlay",transform,Vector2.zero,Vector2.zero,Vector2.zero,Vector2.zero).gameObject;Stretch(modal.GetComponent<RectTransform>());modal.AddComponent<Image>().color=new Color(0,0,0,.72f);
-  panel=Box("AvatarPickerPanel",modal.transform,new Vector2(.5f,.5f),new Vector2(.5f,.5f),Vector2.zero,new Vector2(620,690));style.Surface(panel.gameObject.AddComponent<Image>());
+  panel=Box("AvatarPickerPanel",modal.transform,new Vector2(.5f,.5f),new Vector2(.5f,.5f),Vector2.zero,new Vector2(LobbyLayout.Width,LobbyLayout.Height));style.Surface(panel.gameObject.AddComponent<Image>());
   Label(Box("Title",panel,Vector2.up,Vector2.up,new Vector2(14,-12),new Vector2(450,42)),"MY AVATAR",26);
   ButtonAt(panel,"Close","CLOSE",Vector2.one,Vector2.one,new Vector2(-16,-16),new Vector2(100,38),()=>modal.SetActive(false));
   Label(Box("Description",panel,Vector2.up,Vector2.up,new Vector2(14,-62),new Vector2(592,58)),"Choose how other players see you.\nThey need this addon version and the same model.",19);
@@ -71,14 +71,14 @@ public sealed class LobbyAvatarMenu:MonoBehaviour{
   modal.SetActive(false);
  }
  void BuildDetails(){
-  detailsPanel=Box("ModelDetailsPanel",modal.transform,new Vector2(.5f,.5f),new Vector2(.5f,.5f),Vector2.zero,new Vector2(620,690));style.Surface(detailsPanel.gameObject.AddComponent<Image>());
+  detailsPanel=Box("ModelDetailsPanel",modal.transform,new Vector2(.5f,.5f),new Vector2(.5f,.5f),Vector2.zero,new Vector2(LobbyLayout.Width,LobbyLayout.Height));style.Surface(detailsPanel.gameObject.AddComponent<Image>());
   detailsTitle=Label(Box("Title",detailsPanel,Vector2.up,Vector2.up,new Vector2(14,-12),new Vector2(450,42)),"MODEL DETAILS",26);
   ButtonAt(detailsPanel,"Back","BACK",Vector2.one,Vector2.one,new Vector2(-16,-16),new Vector2(100,38),BackToModels);
   detailsInfo=Label(Box("ModelInfo",detailsPanel,Vector2.up,Vector2.up,new Vector2(14,-70),new Vector2(592,90)),"",19);
   rossiOptions=Box("RossiOptions",detailsPanel,Vector2.zero,Vector2.zero,Vector2.zero,Vector2.zero).gameObject;Stretch(rossiOptions.GetComponent<RectTransform>());
   // Every toggle re-checks CanEditRossi, so a details page opened before the applied model changed
   // writes nothing.
-  var first=ButtonAt(rossiOptions.transform,"HandsToggle","",Vector2.up,Vector2.up,new Vector2(22,-190),new Vector2(576,48),()=>{if(!CanEditRossi())return;owner.SetFirstPersonHands(!owner.FirstPersonHands.Value);RefreshToggles();detailsStatus.text="Rossi hand preference saved.";});handToggle=first.GetComponentInChildren<TMP_Text>();
+  var hands=ButtonAt(rossiOptions.transform,"HandsToggle","",Vector2.up,Vector2.up,new Vector2(22,-190),new Vector2(576,48),()=>{if(!CanEditRossi())return;owner.SetFirstPersonHands(!owner.FirstPersonHands.Value);RefreshToggles();detailsStatus.text="Rossi hand preference saved.";});handToggle=hands.GetComponentInChildren<TMP_Text>();
   var paw=ButtonAt(rossiOptions.transform,"PawToggle","",Vector2.up,Vector2.up,new Vector2(22,-254),new Vector2(576,48),()=>{if(!CanEditRossi())return;owner.SetPawPrompts(!owner.PawPrompts.Value);RefreshToggles();detailsStatus.text="Rossi paw cursor preference saved.";});pawToggle=paw.GetComponentInChildren<TMP_Text>();
   // Rows are 64 units apart: 190, 254, 318 and 382 below the panel top.
   float y=318;var material=ButtonAt(rossiOptions.transform,"MaterialToggle","",Vector2.up,Vector2.up,new Vector2(22,-y),new Vector2(576,48),()=>{if(!CanEditRossi())return;owner.SetEndfield(!owner.EndfieldEnabled.Value);RefreshToggles();detailsStatus.text="Material preference saved. Local rendering assets are required.";});materialToggle=material.GetComponentInChildren<TMP_Text>();

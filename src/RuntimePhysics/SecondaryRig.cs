@@ -376,7 +376,7 @@ namespace WKPmxAvatar.RuntimePhysics
                 ready = true; accumulator = 0f; ResetCount++;
                 return;
             }
-            const float step = 1f / 90f;
+            const float step = BoneChain.FixedDelta;
             float previousAccumulator = accumulator;
             accumulator += dt;
             // The epsilon keeps an exact multiple of the step from losing a step to rounding.
