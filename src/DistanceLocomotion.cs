@@ -24,8 +24,8 @@ public sealed class DistanceLocomotion
     public float BodyLookOffset = 0f;
     public float RunningTurn => runningTurn;
     private readonly bool[] planted = new bool[2];
-    private readonly UnityEngine.Vector3[] anchors = new UnityEngine.Vector3[2];
-    private readonly UnityEngine.Vector3[] previousFeet = new UnityEngine.Vector3[2];
+    private readonly Vector3[] anchors = new Vector3[2];
+    private readonly Vector3[] previousFeet = new Vector3[2];
     private bool haveFeet;
     public float DirectionWeight => directionWeight;
     public float DirectionCycles => directionCycles;
@@ -67,7 +67,7 @@ public sealed class DistanceLocomotion
         walk.Left = C(17); walk.Right = C(18); run.Left = C(26); run.Right = C(27); sprint.Left = C(35); sprint.Right = C(36);
 
         // Throws if no rig bone has exactly this name.
-        Transform B(string n) => global::System.Array.Find(bones, b => b.name == n) ?? throw new InvalidOperationException("Gait bone missing: " + n);
+        Transform B(string n) => Array.Find(bones, b => b.name == n) ?? throw new InvalidOperationException("Gait bone missing: " + n);
         MotionClip C(int id) => MotionClip.Load(Path.Combine(folder, "clip-" + id + "-pmx.wkpmotion"), rig);
     }
     private void Save() { for (int i = 0; i < bones.Length; i++) { bufferP[i] = bones[i].localPosition; bufferQ[i] = bones[i].localRotation; } }
@@ -82,7 +82,7 @@ public sealed class DistanceLocomotion
         int frames = clip.Frames;
         Vector3[,] states = new Vector3[2, frames];
         float[] floors = { float.MaxValue, float.MaxValue };
-        Vector3 forward = -(travelDirection ?? UnityEngine.Vector3.back);
+        Vector3 forward = -(travelDirection ?? Vector3.back);
         float lowest = float.MaxValue; int start = 0;
         for (int f = 0; f < frames; f++)
         {
@@ -119,7 +119,7 @@ public sealed class DistanceLocomotion
         // Entry k is used at directionAngle k×90°. Its travel vector sets the axis its speed is
         // measured along, so both arrays must stay in this order.
         int[] ids = { 117, 118, 121, 115 };
-        Vector3[] travel = { UnityEngine.Vector3.back, new Vector3(-1, 0, -1).normalized, UnityEngine.Vector3.forward, new Vector3(1, 0, -1).normalized };
+        Vector3[] travel = { Vector3.back, new Vector3(-1, 0, -1).normalized, Vector3.forward, new Vector3(1, 0, -1).normalized };
         directions = new Profile[4];
         for (int index = 0; index < 4; index++) directions[index] = Calibrate(MotionClip.Load(Path.Combine(folder, "clip-" + ids[index] + "-pmx.wkpmotion"), bones), travel[index]);
         Restore();
@@ -167,7 +167,7 @@ public sealed class DistanceLocomotion
         }
         // The feet are stretched along the movement direction relative to the pelvis.
         Vector3 worldMove = model.TransformDirection(new(-Mathf.Sin(directionAngle * Mathf.Deg2Rad), 0, -Mathf.Cos(directionAngle * Mathf.Deg2Rad)));
-        Transform modelPelvis = global::System.Array.Find(bones, b => b.name == "腰");
+        Transform modelPelvis = Array.Find(bones, b => b.name == "腰");
         // Each foot is pushed along the movement by its offset from the pelvis times the extra
         // stretch, capped at .09×scale.
         for (int i = 0; i < 2; i++) { Vector3 displacement = feet[i].position - modelPelvis.position; Vector3 stretch = worldMove * (Vector3.Dot(displacement, worldMove) * (DirectionStretch - 1f) * directionWeight); stretch = Vector3.ClampMagnitude(stretch, .09f * scale); ContactSolver.Solve(legs[i], knees[i], feet[i], feet[i].position + stretch, model.parent?.forward ?? -model.forward); }
