@@ -13,7 +13,7 @@ public sealed class AcceptedGripLayer {
  readonly Hand left,right;readonly AcceptedGripDefinition definition;
  public const float EnterSeconds=.16f,ExitSeconds=.18f;
  static Vector3 V(float[] v)=>new Vector3(v[0],v[1],v[2]);static Quaternion Q(float[] v)=>new Quaternion(v[0],v[1],v[2],v[3]).normalized;
- static bool Finite(float x)=>!float.IsNaN(x)&&!float.IsInfinity(x);static void Array(float[] a,int length){if(a==null||a.Length!=length)throw new InvalidDataException("Grip array length");foreach(float v in a)if(!Finite(v))throw new InvalidDataException("Non-finite grip value");}
+ static bool Finite(float x)=>!float.IsNaN(x)&&!float.IsInfinity(x);static void Values(float[] a,int length){if(a==null||a.Length!=length)throw new InvalidDataException("Grip array length");foreach(float v in a)if(!Finite(v))throw new InvalidDataException("Non-finite grip value");}
  public AcceptedGripLayer(Transform[] bones,AcceptedGripDefinition d){
   // The rig must have exactly the bone count the grip was captured with.
   if(bones==null||bones.Length!=d.boneCount)throw new InvalidDataException("Accepted grip requires matching Rossi rig");
@@ -51,6 +51,6 @@ public sealed class AcceptedGripLayer {
   // position.
   for(int i=0;i<15;i++){h.joints[i]=Find(hd.bones[i],pool);if(!h.joints[i].IsChildOf(h.wrist)||Vector3.Distance(h.joints[i].localPosition,V(hd.bindPositions[i])*h.ratio)>.0005f*h.ratio)throw new InvalidDataException("Grip bind layout mismatch: "+hd.bones[i]);h.target[i]=Q(hd.rotations[i]);}return h;
  }
- static Transform Find(string name,Transform[] pool)=>System.Array.Find(pool,t=>t!=null&&t.name==name)??throw new InvalidDataException("Grip joint missing: "+name);
+ static Transform Find(string name,Transform[] pool)=>Array.Find(pool,t=>t!=null&&t.name==name)??throw new InvalidDataException("Grip joint missing: "+name);
 }
 }

@@ -32,7 +32,7 @@ namespace WKPmxAvatar
         static Vector3 V(float[] a) => new Vector3(a[0], a[1], a[2]);
         static Quaternion Q(float[] a) => new Quaternion(a[0], a[1], a[2], a[3]).normalized;
         static bool Finite(float v) => !float.IsNaN(v) && !float.IsInfinity(v);
-        static void Array(float[] a, int n) { if (a == null || a.Length != n) throw new System.IO.InvalidDataException("Grip array size"); foreach (float v in a) if (!Finite(v)) throw new System.IO.InvalidDataException("Non-finite grip data"); }
+        static void Values(float[] a, int n) { if (a == null || a.Length != n) throw new System.IO.InvalidDataException("Grip array size"); foreach (float v in a) if (!Finite(v)) throw new System.IO.InvalidDataException("Non-finite grip data"); }
         /// <summary>
         /// Parses the authored grips: at most 1,048,576 characters and 128 grips, unique item
         /// names, and one hand per side with 15 joints each.
@@ -52,8 +52,8 @@ namespace WKPmxAvatar
                     if (!Finite(hand.referencePalmSpan) || hand.referencePalmSpan <= 0f || hand.bones == null || hand.bones.Length != 15 ||
                         hand.rotations == null || hand.rotations.Length != 15 || hand.bindPositions == null || hand.bindPositions.Length != 15)
                         throw new System.IO.InvalidDataException("Grip hand");
-                    for (int i = 0; i < 15; i++) { Array(hand.rotations[i], 4); Array(hand.bindPositions[i], 3); }
-                    Array(hand.meshPosition, 3); Array(hand.meshRotation, 4); Array(hand.meshScale, 3);
+                    for (int i = 0; i < 15; i++) { Values(hand.rotations[i], 4); Values(hand.bindPositions[i], 3); }
+                    Values(hand.meshPosition, 3); Values(hand.meshRotation, 4); Values(hand.meshScale, 3);
                 }
             }
             return grips;
@@ -68,7 +68,7 @@ namespace WKPmxAvatar
             left = Build(true); right = Build(false);
             Transform Bone(string name)
             {
-                var t = System.Array.Find(bones, x => x != null && x.name == name);
+                var t = Array.Find(bones, x => x != null && x.name == name);
                 return t ?? throw new System.IO.InvalidDataException("Grip joint missing");
             }
             Hand Build(bool isLeft)
@@ -103,12 +103,12 @@ namespace WKPmxAvatar
                 }
                 foreach (var grip in definitions)
                 {
-                    var hand = System.Array.Find(grip.hands, x => x.left == isLeft);
+                    var hand = Array.Find(grip.hands, x => x.left == isLeft);
                     Add(grip.item, new Pose { definition = grip, hand = hand }, hand.referencePalmSpan, hand.bones, hand.bindPositions, hand.rotations);
                 }
                 if (assemblies != null) foreach (var grip in assemblies)
                 {
-                    var hand = System.Array.Find(grip.hands, x => x.left == isLeft);
+                    var hand = Array.Find(grip.hands, x => x.left == isLeft);
                     Add(grip.item, new Pose { assembly = grip, assemblyHand = hand }, hand.referencePalmSpan, hand.bones, hand.bindPositions, hand.rotations);
                 }
                 return h;
@@ -171,7 +171,7 @@ namespace WKPmxAvatar
                 // degrees becomes 20. Smaller bends are untouched.
                 if (observed.sqrMagnitude > .5f && Vector3.Angle(observed, rest) > 20f)
                 {
-                    var target = Vector3.RotateTowards(observed, rest, .34906584f, 0f);
+                    var target = Vector3.RotateTowards(observed, rest, 20f * Mathf.Deg2Rad, 0f);
                     h.wristBefore = h.wrist.localRotation;
                     var world = Quaternion.FromToRotation(rest, target) * h.wrist.rotation;
                     h.wrist.rotation = Quaternion.Slerp(h.wrist.rotation, world, Mathf.SmoothStep(0f, 1f, h.wristBlend));

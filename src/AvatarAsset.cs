@@ -84,9 +84,9 @@ namespace WKPmxAvatar {
             // When any visible material has flag value 1 set, the vertex buffer is doubled: vertex
             // i + originalCount copies vertex i with its normal negated, and MaterialPolicy.Faces
             // receives originalCount so it can address those copies.
-            bool hasSingleSidedMaterial = Array.Exists(d.Materials, m => (m.Flags & 1) != 0 && m.A > .001f);
+            bool hasDoubleSidedMaterial = Array.Exists(d.Materials, m => (m.Flags & 1) != 0 && m.A > .001f);
             int originalCount = d.Vertices.Length;
-            var verts = new Vector3[originalCount * (hasSingleSidedMaterial ? 2 : 1)];
+            var verts = new Vector3[originalCount * (hasDoubleSidedMaterial ? 2 : 1)];
             var norms = new Vector3[verts.Length];
             var uvs = new Vector2[verts.Length];
             var weights = new BoneWeight[verts.Length];
@@ -99,7 +99,7 @@ namespace WKPmxAvatar {
                 uvs[i] = new Vector2(v.U, 1f - v.V);
                 // Only four bone indices and weights per vertex are carried into Unity's skinning.
                 weights[i] = new BoneWeight { boneIndex0 = v.Bones[0], boneIndex1 = v.Bones[1], boneIndex2 = v.Bones[2], boneIndex3 = v.Bones[3], weight0 = v.Weights[0], weight1 = v.Weights[1], weight2 = v.Weights[2], weight3 = v.Weights[3] };
-                if (hasSingleSidedMaterial) {
+                if (hasDoubleSidedMaterial) {
                     int j = i + originalCount;
                     verts[j] = verts[i]; norms[j] = -norms[i]; uvs[j] = uvs[i]; weights[j] = weights[i];
                 }
@@ -185,7 +185,7 @@ namespace WKPmxAvatar {
             }
             // The split helper takes the per-slot arrays by ref and may replace them, so
             // avatarMaterials is re-pointed at the resulting array right after.
-            int tailParts = TailMaterialSplit.Apply(d, mesh, ref mats, ref maps, ref tints, ref textureAlpha, owned);
+            TailMaterialSplit.Apply(d, mesh, ref mats, ref maps, ref tints, ref textureAlpha, owned);
             avatarMaterials = mats;
             // Runs after the split so that any slots it adds also get a shader and blend settings.
             ApplyRendering(Plugin.Instance.UnlitTextures.Value);
@@ -203,11 +203,11 @@ namespace WKPmxAvatar {
                     // Only the slots listed in mapped hold newly created materials, so only those
                     // are tracked for disposal.
                     foreach (int i in mapped) owned.Add(experimental[i]);
-                    var material = Template.AddComponent<AvatarAppearanceBinding>();
-                    material.Target = smr;
-                    material.Baseline = mats;
-                    material.Experimental = experimental;
-                    material.MappedSlots = mapped;
+                    var binding = Template.AddComponent<AvatarAppearanceBinding>();
+                    binding.Target = smr;
+                    binding.Baseline = mats;
+                    binding.Experimental = experimental;
+                    binding.MappedSlots = mapped;
                     // A face binding is added only when a material and a bone with these exact
                     // names both exist; it starts disabled and is reachable through the appearance
                     // binding's Face field.
@@ -219,7 +219,7 @@ namespace WKPmxAvatar {
                         face.Head = bones[head];
                         face.MaterialIndex = faceMaterial;
                         face.enabled = false;
-                        material.Face = face;
+                        binding.Face = face;
                     }
                 } else {
                     Warnings.Add("Experimental materials unavailable; base textures retained: " + reason);

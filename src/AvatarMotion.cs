@@ -14,7 +14,7 @@ namespace WKPmxAvatar
         public int[] GrantSources, GrantFlags;
         public float[] GrantWeights;
         RuntimeSecondaryMotion secondary;
-        AuthoredGripLayer acceptedGrip; UnityEngine.Transform player;
+        AuthoredGripLayer acceptedGrip; Transform player;
         Transform leftHand, rightHand;
         Renderer[] originals;
         bool[] originalForceOff;
@@ -63,16 +63,16 @@ namespace WKPmxAvatar
                 contactPose.Initialize(Bones, GrantSources, GrantFlags, GrantWeights);
                 try
                 {
-                    using var disk = typeof(AuthoredGripLayer).Assembly.GetManifestResourceStream("WKPmxAvatar.AuthoredGrips.json")
+                    using var stream = typeof(AuthoredGripLayer).Assembly.GetManifestResourceStream("WKPmxAvatar.AuthoredGrips.json")
                         ?? throw new System.IO.InvalidDataException("Accepted grip resource missing");
-                    using var reader = new System.IO.StreamReader(disk);
+                    using var reader = new System.IO.StreamReader(stream);
                     var definitions = AuthoredGripLayer.Load(reader.ReadToEnd());
                     AuthoredAssemblyGrip[] assemblies = null;
                     try
                     {
-                        using var assemblyDisk = typeof(AuthoredGripLayer).Assembly.GetManifestResourceStream("WKPmxAvatar.AuthoredAssemblyGrips.json")
+                        using var assemblyStream = typeof(AuthoredGripLayer).Assembly.GetManifestResourceStream("WKPmxAvatar.AuthoredAssemblyGrips.json")
                             ?? throw new System.IO.InvalidDataException("Assembly grip resource missing");
-                        using var assemblyReader = new System.IO.StreamReader(assemblyDisk);
+                        using var assemblyReader = new System.IO.StreamReader(assemblyStream);
                         assemblies = AuthoredAssemblyGrips.Load(assemblyReader.ReadToEnd());
                     }
                     catch (Exception ex)
@@ -132,7 +132,7 @@ namespace WKPmxAvatar
             return new Limb(a, b, c, transform);
         }
 
-        internal void Initialize(UnityEngine.Transform root, Renderer[] old)
+        internal void Initialize(Transform root, Renderer[] old)
         {
             player = root;
             originals = old;
@@ -382,14 +382,14 @@ namespace WKPmxAvatar
             else
             {
                 var horizontal = Vector3.ProjectOnPlane(velocity, Vector3.up);
-                Vector3 pelvis = horizontal.sqrMagnitude > 0.01f ? horizontal.normalized : player.forward;
+                Vector3 travel = horizontal.sqrMagnitude > 0.01f ? horizontal.normalized : player.forward;
                 float advance = Mathf.Min(Plugin.Instance.Stride.Value * 0.25f, 0.4f) * blend;
                 bool stance = cycle < 0.5f;
                 if (stance)
                 {
                     if (!leg.Stance || Vector3.Distance(leg.Planted, rest) > 1.2f)
                     {
-                        leg.Planted = rest + pelvis * advance;
+                        leg.Planted = rest + travel * advance;
                         if (Ground(leg.Planted - Vector3.up * soleDepth, 0.6f, out var floor)) leg.Planted = floor + Vector3.up * soleDepth;
                     }
                     target = leg.Planted;
@@ -399,7 +399,7 @@ namespace WKPmxAvatar
                 {
                     if (leg.Stance) leg.SwingStart = leg.Planted;
                     float x = (cycle - 0.5f) * 2f;
-                    Vector3 finish = rest + pelvis * advance;
+                    Vector3 finish = rest + travel * advance;
                     if (Ground(finish - Vector3.up * soleDepth, 0.6f, out var floor)) finish = floor + Vector3.up * soleDepth;
                     Vector3 lerp = Vector3.Lerp(leg.SwingStart, finish, x * x * (3f - 2f * x));
                     target = lerp + Vector3.up * (Mathf.Sin(x * Mathf.PI) * Plugin.Instance.Lift.Value * blend);

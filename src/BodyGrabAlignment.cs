@@ -45,7 +45,7 @@ namespace WKPmxAvatar {
             foreach (var item in saved) {
                 var collider = item.Collider; if (collider == null) continue;
                 // The capsule axis becomes whichever local axis points most nearly along world up.
-                var cast = collider.transform; var localUp = cast.InverseTransformDirection(Vector3.up); int axis = 0;
+                var frame = collider.transform; var localUp = frame.InverseTransformDirection(Vector3.up); int axis = 0;
                 if (Mathf.Abs(localUp.y) > Mathf.Abs(localUp.x)) axis = 1; if (Mathf.Abs(localUp.z) > Mathf.Abs(localUp[axis])) axis = 2;
                 // Length runs from head to hips to the midpoint of the feet. Radius is 0.55 of the
                 // arm-to-arm span, clamped to 7–16% of that length. For example, length 1.6 and
@@ -53,12 +53,12 @@ namespace WKPmxAvatar {
                 var feet = (leftFoot.position + rightFoot.position) * .5f; float length = Vector3.Distance(head.position, hips.position) + Vector3.Distance(hips.position, feet);
                 float radius = Mathf.Clamp(Vector3.Distance(leftArm.position, rightArm.position) * .55f, length * .07f, length * .16f);
                 // The capsule extends 7.5% of the length above the head and 2.5% below the feet.
-                var top = cast.InverseTransformPoint(head.position + Vector3.up * (length * .075f));
-                var bottom = cast.InverseTransformPoint(feet - Vector3.up * (length * .025f));
-                var center = cast.InverseTransformPoint(hips.position); center[axis] = (top[axis] + bottom[axis]) * .5f;
+                var top = frame.InverseTransformPoint(head.position + Vector3.up * (length * .075f));
+                var bottom = frame.InverseTransformPoint(feet - Vector3.up * (length * .025f));
+                var center = frame.InverseTransformPoint(hips.position); center[axis] = (top[axis] + bottom[axis]) * .5f;
                 // Unity scales a capsule radius by the largest scale across its axis, so the
                 // radius is divided by that value; a near-zero scale leaves the capsule untouched.
-                var scale = cast.lossyScale; float cross = 0; for (int axis2 = 0; axis2 < 3; axis2++) if (axis2 != axis) cross = Mathf.Max(cross, Mathf.Abs(scale[axis2]));
+                var scale = frame.lossyScale; float cross = 0; for (int axis2 = 0; axis2 < 3; axis2++) if (axis2 != axis) cross = Mathf.Max(cross, Mathf.Abs(scale[axis2]));
                 if (cross < .0001f) continue;
                 collider.direction = axis; collider.center = center; collider.radius = radius / cross;
                 // The height never drops below the diameter.

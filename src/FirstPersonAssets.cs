@@ -30,10 +30,10 @@ public sealed class FirstPersonAssets : IDisposable
             {
                 // Files over 16 MiB are refused before decoding, and images over 2048 pixels per
                 // side after decoding.
-                byte[] hi = File.ReadAllBytes(Path.Combine(folder, pose + ".png")); if (hi.Length > 16 * 1024 * 1024) throw new InvalidDataException("Hand texture size cap");
+                byte[] data = File.ReadAllBytes(Path.Combine(folder, pose + ".png")); if (data.Length > 16 * 1024 * 1024) throw new InvalidDataException("Hand texture size cap");
                 // The 2×2 size is a placeholder that LoadImage replaces.
                 var t = new Texture2D(2, 2, TextureFormat.RGBA32, false); owned.Add(t);
-                if (!ImageConversion.LoadImage(t, hi) || t.width > 2048 || t.height > 2048) throw new InvalidDataException("Hand PNG invalid");
+                if (!ImageConversion.LoadImage(t, data) || t.width > 2048 || t.height > 2048) throw new InvalidDataException("Hand PNG invalid");
                 t.name = "GalravanHand_" + pose; t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear; textures[pose] = t;
                 var m = new Texture2D(t.width, t.height, TextureFormat.RGBA32, false); owned.Add(m);
                 var src = t.GetPixels32();

@@ -153,7 +153,7 @@ namespace WKPmxAvatar
             // Scans the Models folder and passes the configured model's absolute path. If that
             // path is not in the catalog, the personal default falls back to "original".
             Models.Scan(Path.Combine(baseFolder, "Models"), AbsoluteModel(model.Value));
-            string defaultModel = Models.ForPath(AbsoluteModel(model.Value))?.Id ?? "original";
+            string defaultModel = Models.ForPath(AbsoluteModel(model.Value))?.Id ?? ModelCatalog.Original;
             personalModel = Config.Bind("Model", "PersonalAvatarId", defaultModel,
                 "Your chosen lobby avatar identity. Only installed local models are loaded; no remote paths or downloads.");
             // A stored id that fails validation is replaced with the default and written back to
@@ -336,11 +336,10 @@ namespace WKPmxAvatar
             // Held items are found through each RemoteHand's private _item field, so their
             // renderers can be excluded below.
             var itemRoots = new List<Transform>();
-            var hands = player.GetComponentsInChildren<
-                UnityEngine.Component>(true);
-            for (var n = 0; n < hands.Length; n++)
+            var components = player.GetComponentsInChildren<Component>(true);
+            for (var n = 0; n < components.Length; n++)
             {
-                var hand = hands[n];
+                var hand = components[n];
                 if (hand == null || hand.GetType().Name != "RemoteHand") continue;
                 var item = hand.GetType().GetField("_item", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(hand) as GameObject;
                 if (item != null) itemRoots.Add(item.transform);
@@ -416,8 +415,8 @@ namespace WKPmxAvatar
         {
             get
             {
-                var entry = PersonalModelId == "original" ? null : Models.Find(PersonalModelId);
-                return PersonalModelId == "original" ? "original" : entry?.Path ?? model.Value;
+                var entry = PersonalModelId == ModelCatalog.Original ? null : Models.Find(PersonalModelId);
+                return PersonalModelId == ModelCatalog.Original ? ModelCatalog.Original : entry?.Path ?? model.Value;
             }
         }
         /// <summary>
@@ -517,7 +516,7 @@ namespace WKPmxAvatar
         {
             var entry = Models.Find(id);
             if (entry == null) throw new InvalidOperationException("Rescan and choose an installed model first.");
-            if (id != "original" && GetAsset(entry.Path) == null) throw new InvalidOperationException("Model loading failed. Check the model files and textures.");
+            if (id != ModelCatalog.Original && GetAsset(entry.Path) == null) throw new InvalidOperationException("Model loading failed. Check the model files and textures.");
             personalModel.Value = id;
             Config.Save();
             selectionSync?.PublishSelection();
@@ -634,18 +633,18 @@ namespace WKPmxAvatar
                     var batch = (refreshRequested ? (IEnumerable<object>)containers.Keys : pendingPeers).ToArray();
                     refreshRequested = false;
                     pendingPeers.Clear();
-                    foreach (var unity in batch)
-                        if (containers.TryGetValue(unity, out var player))
-                            if (player == null) { RetireContainer(unity); continue; }
+                    foreach (var container in batch)
+                        if (containers.TryGetValue(container, out var player))
+                            if (player == null) { RetireContainer(container); continue; }
                             else RemoveVisual(player.GetComponentInChildren<AvatarMotion>(true));
                     yield return null;
-                    foreach (var unity in batch)
-                        if (containers.TryGetValue(unity, out var player) && player != null)
+                    foreach (var container in batch)
+                        if (containers.TryGetValue(container, out var player) && player != null)
                         {
                             // A re-queue of this container during the wait is dropped, since it is
                             // reattached now with its latest selection.
-                            pendingPeers.Remove(unity);
-                            try { if (featureEnabled.Value) Attach(unity); }
+                            pendingPeers.Remove(container);
+                            try { if (featureEnabled.Value) Attach(container); }
                             catch (Exception e) { Error("R004", "Model switch failed; rescan local models and retry.", e); }
                         }
                 }

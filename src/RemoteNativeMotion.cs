@@ -190,12 +190,12 @@ namespace WKPmxAvatar
 
             // After a phase change the pose eases in from the snapshot over 0.10 s; at 0.05 s the
             // weight is 0.5. Hard resets skip the fade.
-            float state = hardReset ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(blendTime / .10f));
-            if (state < 1f && havePrevious)
+            float fade = hardReset ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(blendTime / .10f));
+            if (fade < 1f && havePrevious)
                 for (int i = 0; i < bones.Length; i++)
                 {
-                    bones[i].localPosition = Vector3.Lerp(fromP[i], bones[i].localPosition, state);
-                    bones[i].localRotation = Quaternion.Slerp(fromQ[i], bones[i].localRotation, state);
+                    bones[i].localPosition = Vector3.Lerp(fromP[i], bones[i].localPosition, fade);
+                    bones[i].localRotation = Quaternion.Slerp(fromQ[i], bones[i].localRotation, fade);
                 }
             return true;
         }

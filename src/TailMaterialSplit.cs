@@ -29,11 +29,11 @@ namespace WKPmxAvatar
             int changed = 0;
             for (int m = 0; m < data.Materials.Length; m++)
             {
-                var todo = new List<int>(); var split = new List<int>(); int[] faces = mesh.GetTriangles(m);
+                var keep = new List<int>(); var split = new List<int>(); int[] faces = mesh.GetTriangles(m);
                 // A triangle moves if any of its corners is tail-weighted. The modulo maps an
                 // index offset by the vertex count back to its source vertex.
                 for (int i = 0; i < faces.Length; i += 3)
-                    (affected[faces[i] % affected.Length] || affected[faces[i + 1] % affected.Length] || affected[faces[i + 2] % affected.Length] ? split : todo).AddRange(new[] { faces[i], faces[i + 1], faces[i + 2] });
+                    (affected[faces[i] % affected.Length] || affected[faces[i + 1] % affected.Length] || affected[faces[i + 2] % affected.Length] ? split : keep).AddRange(new[] { faces[i], faces[i + 1], faces[i + 2] });
                 if (split.Count == 0) continue;
                 int tailIndex = materials.Length;
                 System.Array.Resize(ref materials, tailIndex + 1); System.Array.Resize(ref maps, tailIndex + 1); System.Array.Resize(ref tints, tailIndex + 1); System.Array.Resize(ref alpha, tailIndex + 1);
@@ -41,7 +41,7 @@ namespace WKPmxAvatar
                 owned.Add(copy); materials[tailIndex] = copy; maps[tailIndex] = maps[m]; tints[tailIndex] = tints[m]; alpha[tailIndex] = alpha[m];
                 // The submesh count must grow before the new index is written. Material m keeps
                 // the remainder, which may be empty.
-                mesh.subMeshCount = tailIndex + 1; mesh.SetTriangles(todo, m); mesh.SetTriangles(split, tailIndex);
+                mesh.subMeshCount = tailIndex + 1; mesh.SetTriangles(keep, m); mesh.SetTriangles(split, tailIndex);
                 changed += split.Count / 3;
             }
             return changed;

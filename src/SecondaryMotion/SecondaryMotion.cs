@@ -135,9 +135,9 @@ public static class SkirtSurface
  /// </summary>
  static void Edge(BoneChain[] chains,Vector3[][] targets,int a,int levelA,int b,int levelB,float strength)
  {
-  var delta=chains[b].Point(levelB)-chains[a].Point(levelA);float actual=delta.Length(),base_=Vector3.Distance(targets[a][levelA],targets[b][levelB]);
-  if(actual<1e-7f)return;float fixedCount=(levelA!=0?1:0)+(levelB!=0?1:0);if(fixedCount==0)return;
-  Vector3 move=delta*((actual-base_)/actual*strength/fixedCount);if(levelA>0)chains[a].MovePoint(levelA,move);if(levelB>0)chains[b].MovePoint(levelB,-move);
+  var delta=chains[b].Point(levelB)-chains[a].Point(levelA);float actual=delta.Length(),rest=Vector3.Distance(targets[a][levelA],targets[b][levelB]);
+  if(actual<1e-7f)return;float freeCount=(levelA!=0?1:0)+(levelB!=0?1:0);if(freeCount==0)return;
+  Vector3 move=delta*((actual-rest)/actual*strength/freeCount);if(levelA>0)chains[a].MovePoint(levelA,move);if(levelB>0)chains[b].MovePoint(levelB,-move);
  }
  public static void Solve(BoneChain[] chains,Vector3[][] targets,Capsule[][] colliders,int passes=48)
  {
